@@ -1,0 +1,127 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace CALVOBEX.Imageing
+{
+    public static class BitmapFunctions
+	{
+		public static Bitmap BitmapFromByteArray(byte[] bytes)
+		{
+			try
+			{
+				return (Bitmap)TypeDescriptor.GetConverter(typeof(Bitmap)).ConvertFrom(bytes);
+			}
+			catch 
+			{
+				// Any conversion failure returns null instead of throwing.
+				return null;
+			}
+	
+		}
+
+		public static byte[] BitmapToByteArray(Bitmap bmp)
+		{
+			using (MemoryStream ms = new MemoryStream())
+			{
+				var fmt = bmp.RawFormat;
+				bmp.Save(ms, fmt);
+				var retVal = ms.GetBuffer();
+				ms.Close();
+
+				return retVal;
+			}
+
+		}
+
+		public static bool IsBlank(string filename, double Treshold)
+		{
+			using (Bitmap bitmap = new Bitmap(filename))
+			{
+				double sd = GetStdDev(bitmap);
+				return sd < Treshold;
+			}
+		}
+		public static bool IsBlank(Bitmap bitmap, eBlankFrameDetectionModes Treshold)
+		{
+			// The enum value itself is the threshold, so None (0) never reports a frame as blank.
+			return GetStdDev(bitmap) < (int)Treshold;
+		}
+
+		public static unsafe double GetStdDev(Bitmap bitmap)
+		{
+			// A null bitmap or any failure gives 0, which IsBlank treats as blank for any positive
+			// threshold.
+			if (bitmap == null) { return 0; }
+			double sum = 0;
+			double average = 0;
+			int count = 0;
+			try
+			{
+				Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
+				BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, bitmap.PixelFormat);
+
+				var stride = bitmapData.Stride;
+				byte* scan0 = (byte*)bitmapData.Scan0.ToPointer();
+
+				for (int y = 0; y < rect.Height; y++)
+				{
+					for (int x = 0; x < rect.Width; x++)
+					{
+						count++;
+
+						byte b = *(scan0++);
+						byte g = *(scan0++);
+						byte r = *(scan0++);
+						// Packs the three channel bytes into one 24-bit value with red highest, so
+						// a pixel ranges from 0 to 16,777,215; pure white gives 16,777,215.
+						int pixel = b + (g << 8) + (r << 16);
+
+						average += pixel;
+						// Each deviation is taken against the running mean of the pixels seen so
+						// far, not the final mean.
+						double avg = average / count;
+						var diff = (pixel - avg) * (pixel - avg);
+						sum += diff;
+					}
+				}
+
+				var retVal = Math.Sqrt(sum / count);
+				bitmap.UnlockBits(bitmapData);
+				return retVal;
+			}
+			catch
+			{
+				return 0;
+			}
+		}
+	}
+	
+	public static class BitmapExtensions
+	{
+		public static byte[] ToByteArray(this Bitmap bitmap)
+		{
+			return BitmapFunctions.BitmapToByteArray(bitmap);
+		}
+
+		public static Bitmap ToImageFormat(this Bitmap bitmap, ImageFormat format, int quality = 100)
+		{
+			if (bitmap == null) { return null; }
+			return Resizer.ConvertImageFormat(bitmap, format, quality);
+		}
+	}
+
+	/// <summary>
+	/// Deviation thresholds on the packed-pixel scale; a higher value lets more variation still
+	/// count as blank.
+	/// </summary>
+	public enum eBlankFrameDetectionModes
+	{
+		None = 0,
+		Blanks = 500000,
+		PartialBlanks = 1000000,
+		AdvancedBlanks = 2000000,
+	}
+}
