@@ -1,18 +1,19 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using CALVOBEX.Imageing;
 
 namespace CALVOBEX.Video;
 
 public static class cBlankDetectionExtension
 {
     /// <summary>
-    /// The enum value itself is the threshold. Disabled returns stdDev 0 and never reports a blank
+    /// The enum value itself is the threshold. None returns stdDev 0 and never reports a blank
     /// frame.
     /// </summary>
     public static bool IsBlank(this Bitmap bitmap, out double stdDev, eBlankFrameDetectionModes blankDetectionThreshold)
     {
-        if (blankDetectionThreshold == eBlankFrameDetectionModes.Disabled)
+        if (blankDetectionThreshold == eBlankFrameDetectionModes.None)
         {
             stdDev = 0;
             return false;

@@ -1,3 +1,4 @@
+using CALVOBEX.Imageing;
 using EmguFFmpeg;
 using System;
 using System.ComponentModel;
@@ -365,15 +366,14 @@ namespace CALVOBEX.Video
                     pos = pos.Replace(";", "|").Replace(",", "|");
 
                     string[] posArr = pos.Split('|');
+                    // In the "(N)" branch posArr has exactly N entries, matching stime; a plain
+                    // position list gets one entry a position here.
+                    if (stime == null) stime = new sTime[posArr.Length];
                     for (int x = 0; x < posArr.Length; x++)
                     {
                         // An entry with neither a percent sign nor a colon is taken as a
                         // percentage, so "50" means 50% and not 50 seconds.
                         if (posArr[x].IndexOf("%") == -1 && posArr[x].IndexOf(":") == -1) posArr[x] += "%";
-                        // stime is only allocated in the "(N)" branch, so a plain position list
-                        // reaches this line with stime still null, and the resulting exception is
-                        // caught below and reported through error. In the "(N)" branch posArr has
-                        // exactly N entries, matching stime.
                         stime[x].orgTime = posArr[x];
                         stime[x].time = posArr[x];
                     }
@@ -394,6 +394,9 @@ namespace CALVOBEX.Video
                             {
                                 stime[x].time = stime[x].orgTime;
                             }
+                            // Listed positions have no millisecond yet: they are sought at the
+                            // time they name.
+                            if (stime[x].millisecond == 0) stime[x].millisecond = (int)TimeSpan.Parse(stime[x].time).TotalMilliseconds;
                         }
                     }
 

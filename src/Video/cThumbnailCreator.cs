@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using CALVOBEX.Graphic;
+using CALVOBEX.Imageing;
 
 namespace CALVOBEX.Video
 {
@@ -55,6 +56,7 @@ namespace CALVOBEX.Video
         {
             this.BlankDetectionMode = blankDetectionMode;
             this.LayoutOptions = layout;
+            this.Queue = new ConcurrentQueue<cThumbnailFile>(files);
         }
         public event FrameDelegate OnNewFrame;
         public event ThumbnailDelegate OnNewThumbnail;
@@ -340,8 +342,8 @@ namespace CALVOBEX.Video
         }
         /// <summary>
         /// Throws on a null or empty queue instead of starting a run that does nothing. The
-        /// extractor is created once and then reused; later calls only update its deinterlace flag,
-        /// so the NewFrame handler is attached only once.
+        /// extractor is created once, by the first file, and then reused; later calls only update
+        /// its deinterlace flag, so the NewFrame handler is attached only once.
         /// </summary>
         public void GenerateThumbnails(ConcurrentQueue<cThumbnailFile> queue, bool deInterlace)
         {
@@ -353,13 +355,6 @@ namespace CALVOBEX.Video
             if (frameExtractor != null)
             {
                 frameExtractor.DeInterlace = deInterlace;
-            }
-            else
-            {
-                // The NewFrame handler is attached only when the extractor is created, so repeated
-                // runs do not raise frame events more than once.
-                frameExtractor = new cFrameExtractor(_deInterlace);
-                frameExtractor.NewFrame += new cFrameExtractor.FrameUpdateDelegate(Fx_NewFrame);
             }
             this.Start();
             return;
@@ -388,9 +383,16 @@ namespace CALVOBEX.Video
                 int FrameCount = Layout.Columns * (int)Layout.Rows;
 
                 RaiseOnVideoFileBeginProcess(file);
+                if (frameExtractor == null)
+                {
+                    // The NewFrame handler is attached only when the extractor is created, so repeated
+                    // runs do not raise frame events more than once.
+                    frameExtractor = new cFrameExtractor(_deInterlace);
+                    frameExtractor.NewFrame += new cFrameExtractor.FrameUpdateDelegate(Fx_NewFrame);
+                }
                 // The frame count is passed wrapped in parentheses, as the extractor's
                 // frame-selection string expects.
-                Frames = frameExtractor.GetFramesArrayFFmpeg(file.InputFilePath, "(" + FrameCount.ToString() + ")", ref Err, logger, cancellationTokenSource.Token, blankDetectionMode);
+                Frames = frameExtractor.GetFramesArrayFFmpeg(file.InputFilePath, "(" + FrameCount.ToString() + ")", ref Err, logger, cancellationTokenSource?.Token ?? CancellationToken.None, blankDetectionMode);
 
                 // Replaces the empty cVideoInfo created above. If the call before this throws,
                 // handlers receive that empty object.

@@ -1,0 +1,3 @@
+namespace CALVOBEX.Video;
+
+public delegate void LogMessageHandler(string message);
