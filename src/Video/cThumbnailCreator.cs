@@ -385,8 +385,8 @@ namespace CALVOBEX.Video
                 RaiseOnVideoFileBeginProcess(file);
                 if (frameExtractor == null)
                 {
-                    // The NewFrame handler is attached only when the extractor is created, so repeated
-                    // runs do not raise frame events more than once.
+                    // The NewFrame handler is attached only when the extractor is created, so
+                    // repeated runs do not raise frame events more than once.
                     frameExtractor = new cFrameExtractor(_deInterlace);
                     frameExtractor.NewFrame += new cFrameExtractor.FrameUpdateDelegate(Fx_NewFrame);
                 }
