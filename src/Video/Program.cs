@@ -37,8 +37,9 @@ public static class Program
         var complete = new ManualResetEventSlim();
         creator.OnBeforeProcessingFile += (sender, file, index, max, pct, fps) =>
         {
-            file.Skip = !output.OverwriteExistingFiles && File.Exists(sheetPath(file.InputFilePath));
-            if (file.Skip) Console.WriteLine("[ SKIP  ] '" + file.InputFilePath + "': '" + sheetPath(file.InputFilePath) + "' exists.");
+            string sheet = sheetPath(file.InputFilePath);
+            file.Skip = !output.OverwriteExistingFiles && File.Exists(sheet);
+            if (file.Skip) Console.WriteLine("[ SKIP  ] '" + file.InputFilePath + "': '" + sheet + "' exists.");
         };
         creator.OnError += (sender, file, exception) => Console.WriteLine("[ ERROR ] '" + file?.InputFilePath + "': " + exception.Message);
         creator.OnNewThumbnail += (sender, thumbnail, file, index, max, pct, fps, elapsed) =>
