@@ -54,6 +54,11 @@ public class BlankDetectionTests
         Assert.False(BitmapFunctions.IsBlank(grey, eBlankFrameDetectionModes.None));
         Assert.Equal(checker.GetStdDev(), BitmapFunctions.GetStdDev(checker), 3);
         Assert.Equal(0, BitmapFunctions.GetStdDev(null));
+
+        // Rows padded past their width, and four bytes a pixel, are read pixel by pixel.
+        using Bitmap padded = Clips.Solid(301, 20, Color.FromArgb(10, 200, 30)), argb = Checker(PixelFormat.Format32bppArgb);
+        Assert.Equal(0, BitmapFunctions.GetStdDev(padded));
+        Assert.Equal(checker.GetStdDev(), BitmapFunctions.GetStdDev(argb), 3);
     }
 }
 

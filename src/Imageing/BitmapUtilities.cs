@@ -28,7 +28,7 @@ namespace CALVOBEX.Imageing
 			{
 				var fmt = bmp.RawFormat;
 				bmp.Save(ms, fmt);
-				var retVal = ms.GetBuffer();
+				var retVal = ms.ToArray();
 				ms.Close();
 
 				return retVal;
@@ -61,13 +61,15 @@ namespace CALVOBEX.Imageing
 			try
 			{
 				Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
-				BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, bitmap.PixelFormat);
+				// Locked as 24 bpp whatever the bitmap's own format, so each pixel is three bytes.
+				BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 
 				var stride = bitmapData.Stride;
-				byte* scan0 = (byte*)bitmapData.Scan0.ToPointer();
 
 				for (int y = 0; y < rect.Height; y++)
 				{
+					// Each row starts a stride after the last, past the padding of the row before.
+					byte* scan0 = (byte*)bitmapData.Scan0.ToPointer() + y * stride;
 					for (int x = 0; x < rect.Width; x++)
 					{
 						count++;
@@ -79,12 +81,11 @@ namespace CALVOBEX.Imageing
 						// a pixel ranges from 0 to 16,777,215; pure white gives 16,777,215.
 						int pixel = b + (g << 8) + (r << 16);
 
-						average += pixel;
-						// Each deviation is taken against the running mean of the pixels seen so
-						// far, not the final mean.
-						double avg = average / count;
-						var diff = (pixel - avg) * (pixel - avg);
-						sum += diff;
+						// The mean and the summed squared deviations are updated together
+						// (Welford), so sum ends as the squared deviations from the final mean.
+						double delta = pixel - average;
+						average += delta / count;
+						sum += delta * (pixel - average);
 					}
 				}
 

@@ -84,7 +84,7 @@ namespace CALVOBEX.Imageing
                 i++;
                 if (FilterType == FilterTypes.Extension &&
                     extension.Replace("*", "").Replace(".", "").ToLower() ==
-                        FilterTypeExtension.Replace("*", "").Replace(".", ""))
+                        FilterTypeExtension.Replace("*", "").Replace(".", "").ToLower())
                 {
                     // i has already been incremented, so the k-th extension gets index k+1, after
                     // the supported-files entry. With "*.bmp;*.jpg" and ".jpg" the index is 3. A
@@ -132,17 +132,17 @@ namespace CALVOBEX.Imageing
         /// <returns></returns>
         public static string GetExtensionFromImageFormat(ImageFormat imageFormat)
         {
-            if (imageFormat == ImageFormat.Bmp) { return ".bmp"; }
-            if (imageFormat == ImageFormat.Emf) { return ".emf"; }
-            if (imageFormat == ImageFormat.Exif) { return ".exif"; }
-            if (imageFormat == ImageFormat.Gif) { return ".gif"; }
-            if (imageFormat == ImageFormat.Icon) { return ".ico"; }
-            if (imageFormat == ImageFormat.Jpeg) { return ".jpg"; }
+            if (ImageFormat.Bmp.Equals(imageFormat)) { return ".bmp"; }
+            if (ImageFormat.Emf.Equals(imageFormat)) { return ".emf"; }
+            if (ImageFormat.Exif.Equals(imageFormat)) { return ".exif"; }
+            if (ImageFormat.Gif.Equals(imageFormat)) { return ".gif"; }
+            if (ImageFormat.Icon.Equals(imageFormat)) { return ".ico"; }
+            if (ImageFormat.Jpeg.Equals(imageFormat)) { return ".jpg"; }
             // MemoryBmp has no file format of its own, so it shares the bitmap extension.
-            if (imageFormat == ImageFormat.MemoryBmp) { return ".bmp"; }
-            if (imageFormat == ImageFormat.Png) { return ".png"; }
-            if (imageFormat == ImageFormat.Tiff) { return ".tif"; }
-            if (imageFormat == ImageFormat.Wmf) { return ".wmf"; }
+            if (ImageFormat.MemoryBmp.Equals(imageFormat)) { return ".bmp"; }
+            if (ImageFormat.Png.Equals(imageFormat)) { return ".png"; }
+            if (ImageFormat.Tiff.Equals(imageFormat)) { return ".tif"; }
+            if (ImageFormat.Wmf.Equals(imageFormat)) { return ".wmf"; }
             // Formats not listed above, and null, fall through to ".bmp".
             return ".bmp";
         }
@@ -196,7 +196,7 @@ namespace CALVOBEX.Imageing
         /// <returns></returns>
         public static bool SupportsCompression(ImageFormat imageFormat)
         {
-            if (imageFormat == ImageFormat.Jpeg) { return true; }
+            if (ImageFormat.Jpeg.Equals(imageFormat)) { return true; }
             return false;
         }
 
@@ -260,7 +260,7 @@ namespace CALVOBEX.Imageing
                     // The registry may report "image/jpg" or "image/jpeg" while the installed
                     // encoder uses the other spelling. The other spelling is tried once before
                     // giving up.
-                    if (codec == null && imgformat == ImageFormat.Jpeg)
+                    if (codec == null && ImageFormat.Jpeg.Equals(imgformat))
                     {
                         if (mimeType.Equals("image/jpg",
                             StringComparison.OrdinalIgnoreCase))
@@ -353,7 +353,7 @@ namespace CALVOBEX.Imageing
                     // but am having difficulty.
                     string mimeType = GetImageTypeMimeType(imgformat);
                     ImageCodecInfo codec = getEncoderInfo(mimeType);
-                    if (codec == null && imgformat == ImageFormat.Jpeg)
+                    if (codec == null && ImageFormat.Jpeg.Equals(imgformat))
                     {
                         if (mimeType.Equals("image/jpg",
                             StringComparison.OrdinalIgnoreCase))
@@ -417,19 +417,19 @@ namespace CALVOBEX.Imageing
         /// <returns></returns>
         public static string GetImageTypeMimeType(ImageFormat format)
         {
-            if (format == ImageFormat.Emf)
+            if (ImageFormat.Emf.Equals(format))
             {
                 return GetMimeFromRegistry("emf", "image/emf");
             }
-            if (format == ImageFormat.Gif)
+            if (ImageFormat.Gif.Equals(format))
             {
                 return GetMimeFromRegistry("gif", "image/gif");
             }
-            if (format == ImageFormat.Icon)
+            if (ImageFormat.Icon.Equals(format))
             {
                 return GetMimeFromRegistry("ico", "image/ico");
             }
-            if (format == ImageFormat.Jpeg)
+            if (ImageFormat.Jpeg.Equals(format))
             {
                 // GetMimeFromRegistry already falls back to "image/jpg" here. The "jpeg" lookup
                 // below runs only when the registry holds a blank Content Type for .jpg.
@@ -440,15 +440,15 @@ namespace CALVOBEX.Imageing
                 }
                 return mime;
             }
-            if (format == ImageFormat.Png)
+            if (ImageFormat.Png.Equals(format))
             {
                 return GetMimeFromRegistry("png", "image/png");
             }
-            if (format == ImageFormat.Tiff)
+            if (ImageFormat.Tiff.Equals(format))
             {
                 return GetMimeFromRegistry("tif", "image/tif");
             }
-            if (format == ImageFormat.Wmf)
+            if (ImageFormat.Wmf.Equals(format))
             {
                 return GetMimeFromRegistry("wmf", "image/wmf");
             }

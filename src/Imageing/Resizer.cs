@@ -157,6 +157,7 @@ namespace CALVOBEX.Imageing
 
                 // Draw image on the new bitmap
                 g.DrawImage(this.BaseBitmap, rectD, 0, 0, this.BaseBitmap.Width, this.BaseBitmap.Height, GraphicsUnit.Pixel);
+                g.Dispose();
             }
             catch
             {
@@ -168,10 +169,12 @@ namespace CALVOBEX.Imageing
                 Graphics gGr = Graphics.FromImage(retImage);
                 gGr.Clear(Color.White);
                 gGr.DrawString("ERROR", new Font("Tahoma", 14.0F, FontStyle.Bold, GraphicsUnit.Point), new SolidBrush(Color.Red), new PointF(10, 10));
+                gGr.Dispose();
 
             }
-            // Returns image object
-            return ConvertImageFormat(retImage, ImgFormat, CompressionQuality);
+            // Returns image object; the converted copy is a new bitmap, so this one is released.
+            using (retImage)
+                return ConvertImageFormat(retImage, ImgFormat, CompressionQuality);
 
         }
 
@@ -263,6 +266,8 @@ namespace CALVOBEX.Imageing
                     new EncoderParameter(Encoder.Quality, (long)CompressionQuality);
             encoderParams.Param[0] = encoderParam;
             bmp.Save(stream, info, encoderParams);
+            // The image is read back from the start of what was just written.
+            stream.Position = 0;
 
             // The stream is kept open because a Bitmap read from a stream needs that stream for
             // its whole lifetime.

@@ -61,11 +61,11 @@ public static class cBlankDetectionExtension
                 // Red is the highest byte, so pure red is 16711680 and white is 16777215. A change
                 // in red weighs 65536 times a change in blue.
                 int val = blue + (green << 8) + (red << 16);
-                mean += val;
-                double currentMean = mean / count;
-                // Each deviation is measured from the mean of the pixels read so far, so the sum
-                // depends on pixel order.
-                stdDev += (val - currentMean) * (val - currentMean);
+                // The mean and the summed squared deviations are updated together (Welford), so
+                // stdDev ends as the squared deviations from the final mean.
+                double delta = val - mean;
+                mean += delta / count;
+                stdDev += delta * (val - mean);
                 p += bitsPerPixel;
             }
             p += nOffset;
@@ -112,9 +112,9 @@ public static class cBlankDetectionExtension
 
                 int col = Color.FromArgb(A, R, G, B).ToArgb();
 
-                mean += col;
-                double currentMean = mean / count;
-                totVariance += Math.Pow(col - currentMean, 2);
+                double delta = col - mean;
+                mean += delta / count;
+                totVariance += delta * (col - mean);
 
                 stdDev = Math.Sqrt(totVariance / count);
                 p += bitsPerPixel;
