@@ -105,7 +105,9 @@ public class ThumbnailCreatorTests
             events.Add("before " + Name(file) + " " + index + "/" + max);
         };
         creator.OnVideoFileBeginProcess += (sender, file) => events.Add("begin " + Name(file));
-        creator.OnCompleteExtractingFrames += (sender, info) => events.Add("extracted " + info.Frames?.Length);
+        creator.OnCompleteExtractingFrames += (sender, info) => events.Add("extracted " + Path.GetFileName(info.File) + " " + info.Frames?.Length);
+        var log = new List<string>();
+        creator.Logger = log.Add;
         creator.OnError += (sender, file, exception) => events.Add("error " + Name(file));
         creator.OnNewThumbnail += (sender, thumbnail, file, index, max, pct, fps, elapsed) => events.Add("sheet " + Name(file) + " " + thumbnail?.Width);
         creator.OnStateChanged += (sender, state) => events.Add("state " + state);
@@ -116,9 +118,9 @@ public class ThumbnailCreatorTests
         Assert.True(complete.Wait(120000));
         Assert.Equal(new[]
         {
-            "before test.mp4 1/3", "begin test.mp4", "extracted 12", "sheet test.mp4 1920",
+            "before test.mp4 1/3", "begin test.mp4", "extracted test.mp4 12", "sheet test.mp4 1920",
             "before skip.mp4 2/3",
-            "before text.mp4 3/3", "begin text.mp4", "extracted ", "error text.mp4", "sheet text.mp4 ",
+            "before text.mp4 3/3", "begin text.mp4", "extracted  ", "error text.mp4", "sheet text.mp4 ",
             "state Stopped",
         }, events);
         Assert.Equal(3, creator.QueueStartCount);
@@ -129,6 +131,41 @@ public class ThumbnailCreatorTests
         Assert.True(files[2].HasError);
         Assert.True(creator.HasErrors);
         Assert.Contains("Invalid data", creator.Error);
+        Assert.Equal(["[SUCCESS] '" + Clips.Test + "'."], log.FindAll(a => a.StartsWith("[SUCCESS]")));
+    }
+
+    [Fact]
+    public void Batch_DeliversASheetFinishedDuringAPause_AndIgnoresASecondStartWhileRunning()
+    {
+        var creator = new cThumbnailCreator();
+        var sheets = new List<string>();
+        int completes = 0;
+        var sheet = new ManualResetEventSlim();
+        var complete = new ManualResetEventSlim();
+        creator.OnCompleteExtractingFrames += (sender, info) => creator.Pause();
+        creator.OnNewThumbnail += (sender, thumbnail, file, index, max, pct, fps, elapsed) =>
+        {
+            sheets.Add(Path.GetFileName(file.InputFilePath));
+            sheet.Set();
+        };
+        creator.OnComplete += sender =>
+        {
+            completes++;
+            complete.Set();
+        };
+        var first = new cThumbnailFile(Clips.Test);
+
+        creator.GenerateThumbnails(new ConcurrentQueue<cThumbnailFile>([first]), false);
+        creator.GenerateThumbnails(new ConcurrentQueue<cThumbnailFile>([new cThumbnailFile(Clips.BlackStart)]), false);
+
+        Assert.True(sheet.Wait(30000));
+        Assert.Equal(cThumbnailCreator.RunStates.Paused, creator.State);
+        Assert.False(complete.IsSet);
+        creator.Continue();
+        Assert.True(complete.Wait(30000));
+        Assert.Equal(["test.mp4"], sheets);
+        Assert.Equal([first], creator.ProcessedFiles);
+        Assert.Equal(1, completes);
     }
 
     [Fact]
@@ -223,6 +260,12 @@ public class FrameExtractorTests
         int progress = 0;
         extractor.NewFrame += (frame, file, status, fps, pct, seeking, badFrame) => newFrames.Add(frame.FrameNumber);
         extractor.ProgressChanged += (file, status, curFrame, totalFrames, fps, pct) => progress++;
+        Ui[] windows = [new(), new()];
+        foreach (Ui window in windows)
+        {
+            extractor.NewFrame += window.OnNewFrame;
+            extractor.ProgressChanged += window.OnProgressChanged;
+        }
         string error = "";
 
         cFrame[] frames = Extract(Clips.Test, "(4)", ref error, extractor);
@@ -235,6 +278,7 @@ public class FrameExtractorTests
         Assert.Equal(4, frames.Select(a => Clips.Signature(a.Bmp)).Distinct().Count());
         Assert.Equal([1, 2, 3, 4], newFrames);
         Assert.Equal(5, progress);
+        Assert.All(windows, a => Assert.Equal((4, 5), (a.Frames, a.Progress)));
         Assert.Equal(10, extractor.LastVideoInfo.Duration, 1);
     }
 
@@ -317,4 +361,16 @@ public class FrameExtractorTests
         Assert.Null(Extract(Clips.NotAVideo, "(4)", ref error));
         Assert.Contains("Invalid data found when processing input", error);
     }
+}
+
+/// <summary>A window whose handlers must be invoked through it, as a form's are from another thread.</summary>
+class Ui : System.ComponentModel.ISynchronizeInvoke
+{
+    public int Frames, Progress;
+    public void OnNewFrame(cFrame frame, string file, string status, float fps, float pct, bool seeking, bool badFrame) => Frames++;
+    public void OnProgressChanged(string file, string status, int curFrame, int totalFrames, float fps, float pct) => Progress++;
+    public bool InvokeRequired => true;
+    public object Invoke(Delegate method, object[] args) => method.DynamicInvoke(args);
+    public IAsyncResult BeginInvoke(Delegate method, object[] args) => throw new NotSupportedException();
+    public object EndInvoke(IAsyncResult result) => throw new NotSupportedException();
 }

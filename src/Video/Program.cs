@@ -41,7 +41,6 @@ public static class Program
             file.Skip = !output.OverwriteExistingFiles && File.Exists(sheet);
             if (file.Skip) Console.WriteLine("[ SKIP  ] '" + file.InputFilePath + "': '" + sheet + "' exists.");
         };
-        creator.OnError += (sender, file, exception) => Console.WriteLine("[ ERROR ] '" + file?.InputFilePath + "': " + exception.Message);
         creator.OnNewThumbnail += (sender, thumbnail, file, index, max, pct, fps, elapsed) =>
         {
             if (thumbnail == null) return;

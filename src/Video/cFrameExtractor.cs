@@ -176,10 +176,9 @@ namespace CALVOBEX.Video
                     {
                         if ((syncInvoke != null) && syncInvoke.InvokeRequired)
                         {
-                            // Invoke blocks the extraction thread until the UI thread has run the
-                            // whole handler list, because handler and not del is passed; with
-                            // several UI subscribers the list runs more than once.
-                            syncInvoke.Invoke(handler, new object[] { frame, file, status, fps, pct, seeking, badFrame });
+                            // Invoke blocks the extraction thread until the UI thread has run
+                            // this subscriber.
+                            syncInvoke.Invoke(del, new object[] { frame, file, status, fps, pct, seeking, badFrame });
                         }
                         else
                         {
@@ -205,7 +204,7 @@ namespace CALVOBEX.Video
                     {
                         if ((syncInvoke != null) && syncInvoke.InvokeRequired)
                         {
-                            syncInvoke.Invoke(handler, new object[] { file, status, curFrame, TotalFrames, fps, pct });
+                            syncInvoke.Invoke(del, new object[] { file, status, curFrame, TotalFrames, fps, pct });
                         }
                         else
                         {
@@ -295,6 +294,8 @@ namespace CALVOBEX.Video
             try
             {
                 ThreadPaused = false;
+                // A file that cannot be opened leaves no earlier file's facts behind.
+                LastVideoInfo = new cVideoInfo();
 
                 Size frameSize = Size.Empty;
 
@@ -327,8 +328,8 @@ namespace CALVOBEX.Video
                     string pos = "";
                     string err = "";
 
-                    int idx1 = position.IndexOf("(");
-                    int idx2 = position.IndexOf(")");
+                    int idx1 = position.Trim().IndexOf("(");
+                    int idx2 = position.Trim().IndexOf(")");
 
                     //break into x pieces
                     if (idx1 < idx2)
@@ -639,9 +640,11 @@ namespace CALVOBEX.Video
                                 //position at new time
                                 try
                                 {
-                                    // If this throws the whole extraction stops; the next loop
-                                    // pass checks the new frame for blankness.
+                                    // If this throws the whole extraction stops, keeping the blank
+                                    // frame; the next loop pass checks the new frame for blankness.
+                                    Bitmap blank = frames[i].Bmp;
                                     frames[i].Bmp = getReaderFrame(reader, stime[i].Duration);
+                                    blank.Dispose();
 
                                 }
                                 catch (Exception ex)

@@ -100,12 +100,12 @@ namespace CALVOBEX.Video
             }
         }
         /// <summary>
-        /// Raised once per finished file. Nothing is delivered unless the run is still Running, so
-        /// a sheet completed after Pause or Stop is dropped.
+        /// Raised once per finished file. Nothing is delivered once the run has stopped; a sheet
+        /// completed during a pause is still delivered.
         /// </summary>
         private void RaiseOnNewThumbnail(Bitmap Thumbnail, cThumbnailFile file, int index, int max, float pct, float fps, TimeSpan elapsed)
         {
-            if (State != RunStates.Running) return;
+            if (State == RunStates.Stopped) return;
 
             ThumbnailDelegate handler = OnNewThumbnail;
             if (handler != null)
@@ -347,6 +347,9 @@ namespace CALVOBEX.Video
         /// </summary>
         public void GenerateThumbnails(ConcurrentQueue<cThumbnailFile> queue, bool deInterlace)
         {
+            // A call while a run is active returns at once and leaves that run's queue alone.
+            if (State != RunStates.Stopped)
+                return;
             _deInterlace = deInterlace;
             if (queue==null || queue.Count == 0)
                 throw new System.Exception("Queue not initialized.");
@@ -1400,7 +1403,7 @@ namespace CALVOBEX.Video
                                     g.DrawString(Layout.SheetFileInfoFields.Text.ParsedValue, Layout.SheetFileInfoValueFont.Font, fileInfoVariableShadowBrush, rectCustomInfo, stringFormatInfo2);
                                     rectCustomInfo.Offset(-Layout.SheetFileInfoValueFont.ShadowOffset.X, -Layout.SheetFileInfoValueFont.ShadowOffset.Y);
                                 }
-                                if (Layout.FrameInfoFont.Outline)
+                                if (Layout.SheetFileInfoValueFont.Outline)
                                 {
                                     g.DrawStringOutlined(Layout.SheetFileInfoFields.Text.ParsedValue, rectCustomInfo, Layout.SheetFileInfoValueFont.Font, stringFormatInfo2, fileInfoVariableOutlinePen, fileInfoVariableBrush);
                                 }
@@ -1474,6 +1477,12 @@ namespace CALVOBEX.Video
             {
                 error = "Error creating thumbnail:\n" + ex.Message;
                 return null;
+            }
+            finally
+            {
+                foreach (IDisposable item in new IDisposable[] { fileInfoShadowBrush, fileInfoBackgroundBrush, fileInfoNameShadowBrush, fileInfoNameBrush, fileInfoVariableShadowBrush, fileInfoVariableBrush, frameShadowBrush, frameBackgroundBrush, frameInfoShadowBrush, frameInfoBrush, frameOverlayTextBrush,
+                    fileInfoBorderPen, fileInfoNameOutlinePen, fileInfoVariableOutlinePen, sheetBorderPen, frameInfoOutlinePen, frameOverlayTextOutlinePen, frameBorderPen })
+                    item?.Dispose();
             }
 
         }
@@ -1585,16 +1594,15 @@ namespace CALVOBEX.Video
 
         /// <summary>
         /// async void so that callers are not blocked. Exceptions inside are swallowed, and
-        /// Completed always runs. A second call while the state is not Stopped returns at once, so
-        /// only one worker loop runs per instance.
+        /// Completed always runs once a run has begun. A second call while the state is not
+        /// Stopped returns at once, before that, so only one worker loop runs per instance.
         /// </summary>
         private async void Start()
         {
+            if (State != RunStates.Stopped)
+                return;
             try
             {
-                if (State != RunStates.Stopped)
-                    return;
-
                 // A fresh token source for each run, because a cancelled source cannot be reset.
                 // Stop() and the extractor both read this field.
                 this.cancellationTokenSource = new CancellationTokenSource();
@@ -1705,7 +1713,8 @@ namespace CALVOBEX.Video
                         // After this call the thumbnail and the file object may have been disposed
                         // by RaiseOnNewThumbnail. Only the file path is read afterwards.
                         RaiseOnNewThumbnail(thumbnail, CurrentFile, i, _queueStartCount, proc, (float)fps, sw.Elapsed);
-                        Logger?.Invoke("[SUCCESS] '" + (CurrentFile?.InputFilePath ?? "Unknown file?") + "'.");
+                        if (error.Length == 0)
+                            Logger?.Invoke("[SUCCESS] '" + (CurrentFile?.InputFilePath ?? "Unknown file?") + "'.");
                     }
 
                     // Pause takes effect only between files here; inside a file it is applied
