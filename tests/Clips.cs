@@ -4,6 +4,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 
+// libgdiplus's text drawing is not thread-safe: sheets drawn on two threads at once can crash the
+// test host, so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CALVOBEX.Tests;
 
 /// <summary>

@@ -1594,13 +1594,11 @@ namespace CALVOBEX.Video
 
         /// <summary>
         /// async void so that callers are not blocked. Exceptions inside are swallowed, and
-        /// Completed always runs once a run has begun. A second call while the state is not
-        /// Stopped returns at once, before that, so only one worker loop runs per instance.
+        /// Completed always runs. GenerateThumbnails calls it only while the state is Stopped, so
+        /// only one worker loop runs per instance.
         /// </summary>
         private async void Start()
         {
-            if (State != RunStates.Stopped)
-                return;
             try
             {
                 // A fresh token source for each run, because a cancelled source cannot be reset.
