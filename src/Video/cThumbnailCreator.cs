@@ -383,7 +383,7 @@ namespace CALVOBEX.Video
             VideoInfo = new cVideoInfo();
             try
             {
-                int FrameCount = Layout.Columns * (int)Layout.Rows;
+                int FrameCount = Layout.Columns * Layout.Rows;
 
                 RaiseOnVideoFileBeginProcess(file);
                 if (frameExtractor == null)
@@ -518,7 +518,6 @@ namespace CALVOBEX.Video
             Rectangle FileInfoRectangle = new Rectangle(Layout.SheetMargin, Layout.SheetMargin, tWidth - Layout.SheetMargin * 2, 50000);
 
             Rectangle FileInfoTextRect = new Rectangle(FileInfoRectangle.Left + Layout.SheetFileInfoFont.Margin, FileInfoRectangle.Top + Layout.SheetFileInfoFont.Margin, FileInfoRectangle.Width - Layout.SheetFileInfoFont.Margin * 2 - 1, FileInfoRectangle.Height - Layout.SheetFileInfoFont.Margin * 2 - 1);
-            Rectangle FileInfoFrameRect = new Rectangle(FileInfoRectangle.Left + Layout.SheetFileInfoBorderSize / 2, FileInfoRectangle.Top + Layout.SheetFileInfoBorderSize / 2, FileInfoRectangle.Width - Layout.SheetFileInfoBorderSize, FileInfoRectangle.Height - Layout.SheetFileInfoBorderSize);
 
 
             // Calculate Info Height
@@ -689,7 +688,6 @@ namespace CALVOBEX.Video
                 // the sheet is sized from the frames.
                 bool definedSheetsize = Layout.SheetSize.Width > 0 && Layout.SheetSize.Height > 0;
 
-                int actualX = 0;
                 int actualY = 0;
 
                 int tWidth = 0;
@@ -746,7 +744,7 @@ namespace CALVOBEX.Video
                     // trailing margin is removed; with it, the margin is kept as the gap below the
                     // panel. Example: 3 rows of 150 with margin 10 and margin 5 give 480 - 10 + 10
                     // = 480.
-                    tHeight = ((int)Layout.Rows * (h + Layout.FrameMargin)) + (Layout.SheetShowFileInfo ? fileInfoHeight : -Layout.FrameMargin) + (Layout.SheetMargin * 2);
+                    tHeight = (Layout.Rows * (h + Layout.FrameMargin)) + (Layout.SheetShowFileInfo ? fileInfoHeight : -Layout.FrameMargin) + (Layout.SheetMargin * 2);
                 }
                 else
                 {
@@ -843,7 +841,7 @@ namespace CALVOBEX.Video
                                 fileInfoHeight = CalculateFileInfoHeight(gA, fileInfoFields, Layout, tWidth, pad);
                                 if (!definedSheetsize)
                                 {
-                                    tHeight = ((int)Layout.Rows * (h + Layout.FrameMargin)) + (Layout.SheetShowFileInfo ? fileInfoHeight : -Layout.FrameMargin) + (Layout.SheetMargin * 2);
+                                    tHeight = (Layout.Rows * (h + Layout.FrameMargin)) + (Layout.SheetShowFileInfo ? fileInfoHeight : -Layout.FrameMargin) + (Layout.SheetMargin * 2);
                                 }
                             }
                         }
@@ -867,7 +865,6 @@ namespace CALVOBEX.Video
                     // allocation fails. Example: 840x480 gives 1,612,800 bytes, shown as 1 MB.
                     unchecked { TotalMem = (long)tWidth * (long)tHeight * 4; }    //32bits aka 4 bytes per pixel
                     MegaBytes = TotalMem / 1024 / 1024;
-                    string str = ConvBytes(TotalMem);
                     // Allocation of a very large sheet throws here; the inner catch turns that
                     // into an error naming the requested size.
                     using (Bitmap bmp = new Bitmap(tWidth, tHeight))
@@ -889,8 +886,8 @@ namespace CALVOBEX.Video
                             if (Layout.FrameCrop == false)
                             {
                                 CalculateAspectRatio(frames[0].Width, frames[0].Height, w, h, ref rw, ref rh);
-                                rcX = w / 2 - (int)rw / 2;
-                                rcY = h / 2 - (int)rh / 2;
+                                rcX = w / 2 - rw / 2;
+                                rcY = h / 2 - rh / 2;
                             }
                             else
                             {
@@ -908,8 +905,8 @@ namespace CALVOBEX.Video
                                 if (Layout.FrameCrop == false)
                                 {
                                     CalculateAspectRatio(frames[0].Width, frames[0].Height, w, h, ref rw, ref rh);
-                                    rcX = w / 2 - (int)rw / 2;
-                                    rcY = h / 2 - (int)rh / 2;
+                                    rcX = w / 2 - rw / 2;
+                                    rcY = h / 2 - rh / 2;
                                 }
                                 else
                                 {
@@ -1212,7 +1209,7 @@ namespace CALVOBEX.Video
                             #region "Thumb image processing"
 
 
-                            for (int Row = 0; Row < (int)Layout.Rows; Row++)
+                            for (int Row = 0; Row < Layout.Rows; Row++)
                             {
                                 // Rows start below the info panel plus one margin when the panel
                                 // is shown.
@@ -1243,7 +1240,7 @@ namespace CALVOBEX.Video
                                     RectangleF rectSrcRoundedSmall = new RectangleF(rectSrcRoundedbig.Left + Layout.FrameBorderSize / 2, rectSrcRoundedbig.Top + Layout.FrameBorderSize / 2, rectSrcRoundedbig.Width - Layout.FrameBorderSize + 1f, rectSrcRoundedbig.Height - Layout.FrameBorderSize + 1f);
                                     #endregion
 
-                                    #region "cThumbnail Background"
+                                    #region "Thumbnail Background"
 
                                     RectangleF FrameRectangle = new RectangleF(rectSrcRoundedbig.X, rectSrcRoundedbig.Y, rectSrcRoundedbig.Width, rectSrcRoundedbig.Height);
                                     //Frame
@@ -1293,7 +1290,7 @@ namespace CALVOBEX.Video
 
                                     #endregion
 
-                                    //Draw cThumbnail
+                                    //Draw thumbnail
 
                                     try
                                     {
@@ -1312,12 +1309,12 @@ namespace CALVOBEX.Video
                                             }
                                             else
                                             {
-                                                Frame = new cFrame(null, new sTime("00:00:00","00:00:00", 0), w, h, 0, Layout.Columns * (int)Layout.Rows, TimeSpan.FromSeconds(1));
+                                                Frame = new cFrame(null, new sTime("00:00:00","00:00:00", 0), w, h, 0, Layout.Columns * Layout.Rows, TimeSpan.FromSeconds(1));
                                             }
                                         }
                                         else
                                         {
-                                            Frame = new cFrame(null, new sTime("00:00:00","00:00:00", 0), w, h, 0, Layout.Columns * (int)Layout.Rows, TimeSpan.FromSeconds(1));
+                                            Frame = new cFrame(null, new sTime("00:00:00","00:00:00", 0), w, h, 0, Layout.Columns * Layout.Rows, TimeSpan.FromSeconds(1));
                                         }
 
                                         if(Frame.Bmp!=null)
@@ -1458,7 +1455,7 @@ namespace CALVOBEX.Video
                                 }
                                 catch { }
                             }
-                            #endregion //cThumb image processing
+                            #endregion //Thumb image processing
 
 
                         }
@@ -1512,14 +1509,14 @@ namespace CALVOBEX.Video
             {
                 // The cell is relatively narrower than the frame, so height must fill it. rClip
                 // then equals the cell width, which skips the first branch below.
-                rClip = (float)rectDest.Width;
+                rClip = rectDest.Width;
             }
             else
             {
                 // The cell is relatively wider than the frame. rClip is the width the frame would
                 // have at full cell height; it is less than the cell width, so the branch below
                 // scales by width.
-                rClip = ((float)rectDest.Height / (float)org.Height) * (float)org.Width;               
+                rClip = (rectDest.Height / (float)org.Height) * (float)org.Width;               
             }
 
             // The result has exactly the cell size in whole pixels. The caller owns it and
@@ -1549,12 +1546,12 @@ namespace CALVOBEX.Video
                 {
                     // Height-limited case. The frame is scaled to the cell height, its width
                     // exceeds the cell, and it is centred horizontally.
-                    var r = (float)org.Height / (float)bmpCrop.Height;
-                    var t = org.Height / r;
+                    var ratio = (float)org.Height / (float)bmpCrop.Height;
+                    var aBot = org.Height / ratio;
                     var rw = (float)org.Width / (float)org.Height;
-                    var b = t * rw;
+                    var aRight = aBot * rw;
 
-                    destClipRect = new Rectangle(bmpCrop.Width / 2 - (int)b / 2, (bmpCrop.Height / 2) - (int)t / 2, (int)b, (int)t);
+                    destClipRect = new Rectangle(bmpCrop.Width / 2 - (int)aRight / 2, (bmpCrop.Height / 2) - (int)aBot / 2, (int)aRight, (int)aBot);
                 }
                 g.DrawImage(org, destClipRect, srcClipRect, GraphicsUnit.Pixel);
             }
@@ -1665,7 +1662,7 @@ namespace CALVOBEX.Video
 
                     // Frames counted as processed assume every file yields a full grid of Columns
                     // x Rows frames.
-                    int thecFrameProcessed = LayoutOptions.Columns * (int)LayoutOptions.Rows * i;
+                    int framesProcessed = LayoutOptions.Columns * LayoutOptions.Rows * i;
                     // Percentage done. Example: with 4 queued files, i = 1 gives 25 and i = 4
                     // gives 100. _queueStartCount is taken when the queue is set, so a queue of 0
                     // files never reaches here (GenerateThumbnails rejects it).
@@ -1673,11 +1670,11 @@ namespace CALVOBEX.Video
                     TimeSpan et0 = DateTime.Now - processingStart;
                     // Average frame rate since the run started. On the first file the elapsed time
                     // is close to zero, so the value can be very large or Infinity.
-                    float fps = (thecFrameProcessed / (float)et0.TotalSeconds);
+                    float fps = (framesProcessed / (float)et0.TotalSeconds);
 
                     // Handlers may set CurrentFile.Skip here to exclude the file before any
                     // decoding starts.
-                    RaiseOnBeforeProcessingFile(CurrentFile, i, _queueStartCount, proc, (float)fps);
+                    RaiseOnBeforeProcessingFile(CurrentFile, i, _queueStartCount, proc, fps);
 
                     if (CurrentFile == null || cancellationTokenSource.IsCancellationRequested)
                         return;
@@ -1710,7 +1707,7 @@ namespace CALVOBEX.Video
 
                         // After this call the thumbnail and the file object may have been disposed
                         // by RaiseOnNewThumbnail. Only the file path is read afterwards.
-                        RaiseOnNewThumbnail(thumbnail, CurrentFile, i, _queueStartCount, proc, (float)fps, sw.Elapsed);
+                        RaiseOnNewThumbnail(thumbnail, CurrentFile, i, _queueStartCount, proc, fps, sw.Elapsed);
                         if (error.Length == 0)
                             Logger?.Invoke("[SUCCESS] '" + (CurrentFile?.InputFilePath ?? "Unknown file?") + "'.");
                     }
@@ -1739,10 +1736,10 @@ namespace CALVOBEX.Video
         /// </summary>
         private void CalculateAspectRatio(int srcWidth, int srcHeight, int destWidth, int destHeight, ref int retWidth, ref int retHeight)
         {
-            float aspectRatioF = (float)destWidth / destHeight;
-            float aspectRatioD = (float)srcWidth / srcHeight;
+            float destAspect = (float)destWidth / destHeight;
+            float srcAspect = (float)srcWidth / srcHeight;
 
-            if (aspectRatioF < aspectRatioD)
+            if (destAspect < srcAspect)
             {
                 retHeight = (int)(((float)destWidth / srcWidth) * srcHeight);
                 retWidth = destWidth;
@@ -1759,10 +1756,10 @@ namespace CALVOBEX.Video
         /// </summary>
         private void CalculateAspectFitRatio(int srcWidth, int srcHeight, int destWidth, int destHeight, ref int retWidth, ref int retHeight)
         {
-            float aspectRatioF = (float)destWidth / destHeight;
-            float aspectRatioD = (float)srcWidth / (float)srcHeight;
+            float destAspect = (float)destWidth / destHeight;
+            float srcAspect = (float)srcWidth / (float)srcHeight;
 
-            if (aspectRatioF > aspectRatioD)
+            if (destAspect > srcAspect)
             {
                 retHeight = (int)(((float)destWidth / srcWidth) * srcHeight);
                 retWidth = destWidth;
