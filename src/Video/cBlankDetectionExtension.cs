@@ -29,7 +29,7 @@ public static class cBlankDetectionExtension
     {
         
         stdDev = bitmap.GetStdDev();
-        return (stdDev < (int)tolerance);
+        return (stdDev < tolerance);
     }
     /// <summary>
     /// Expects a pixel format whose first three bytes per pixel are blue, green and red, such as 24

@@ -103,9 +103,7 @@ namespace CALVOBEX.Video
                new float[] {0, 0, 0, alpha, 0}, 
                new float[] {0, 0, 0, 0, 1}};
 
-            ColorMatrix colorMatrix = null;
-
-            colorMatrix = new ColorMatrix(matrixItems);
+            ColorMatrix colorMatrix = new ColorMatrix(matrixItems);
 
             ImageAttributes imageAtt = new ImageAttributes();
             imageAtt.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default,ColorAdjustType.Bitmap);
@@ -287,7 +285,7 @@ namespace CALVOBEX.Video
         /// "hh:mm:ss" times separated by ";", "," or "|". Errors land in error and the partly
         /// filled array is returned; cancel also returns the partial array with null slots.
         /// </summary>
-        public cFrame[] GetFramesArrayFFmpeg(string videoFilePath, string position, ref string error, LogMessageHandler logger, CancellationToken cancellationToken, eBlankFrameDetectionModes BlankTreshold = eBlankFrameDetectionModes.None)
+        public cFrame[] GetFramesArrayFFmpeg(string videoFilePath, string position, ref string error, LogMessageHandler logger, CancellationToken cancellationToken, eBlankFrameDetectionModes blankDetectionMode = eBlankFrameDetectionModes.None)
         {
             cFrame[] frames = null;
 
@@ -403,7 +401,7 @@ namespace CALVOBEX.Video
 
                     frames = new cFrame[stime.Length];
 
-                    DateTime nLast = DateTime.Now;
+                    DateTime extractionStart = DateTime.Now;
 
                     for (int i = 0; i < frames.Length; i++)
                     {
@@ -426,14 +424,13 @@ namespace CALVOBEX.Video
 
                         //make a very bad time copy to report it if there is a bad frame time
                         frames[i] = new cFrame(null, new sTime(), 0, 0, 0, 0, new TimeSpan());
-                        string tmpFile = Path.GetFileName(videoFilePath);
 
-                        float tmpPct = (float)(100.0F / frames.Length) * (i + 1);
+                        float tmpPct = (100.0F / frames.Length) * (i + 1);
                         float tmpFps;
-                        TimeSpan nNow = (DateTime.Now - nLast);
+                        TimeSpan elapsed = (DateTime.Now - extractionStart);
                         // Rate over all frames so far since the start, not of the last frame
                         // alone.
-                        tmpFps = (float)((i + 1) / nNow.TotalSeconds);
+                        tmpFps = (float)((i + 1) / elapsed.TotalSeconds);
 
                         if (ProgressChanged != null)
                         {
@@ -503,11 +500,11 @@ namespace CALVOBEX.Video
                             //try get the position of a valid frame
                             //not succesful then keep got next position until succesfull
 
-                            bool BlackScreen = true;
+                            bool searchForward = true;
                             double Diff;
 
                             //check is blank
-                            while (!cancellationToken.IsCancellationRequested && frames[i].Bmp != null && BlankTreshold != eBlankFrameDetectionModes.None && frames[i].Bmp.IsBlank(out Diff, BlankTreshold))
+                            while (!cancellationToken.IsCancellationRequested && frames[i].Bmp != null && blankDetectionMode != eBlankFrameDetectionModes.None && frames[i].Bmp.IsBlank(out Diff, blankDetectionMode))
                             {
                                 while (ThreadPaused)
                                 {
@@ -534,12 +531,12 @@ namespace CALVOBEX.Video
                                     string[] vals = stime[i].time.Split(':');
                                     TimeSpan ts = new TimeSpan(int.Parse(vals[0]), int.Parse(vals[1]), int.Parse(vals[2]));
 
-                                    if (BlackScreen)
+                                    if (searchForward)
                                     {
                                         //going down
                                         if (ts.TotalSeconds >= LastVideoInfo.Duration)
                                         {
-                                            BlackScreen = false;
+                                            searchForward = false;
                                         }
                                     }
                                     else if (ts.TotalSeconds <= 1)
@@ -553,13 +550,13 @@ namespace CALVOBEX.Video
 
                                     //Shift a little to manage the vrious cases
                                     //If still identifies a black screen, then it is really a dark scene
-                                    if (BlackScreen)
+                                    if (searchForward)
                                     {
                                         //going down from the beginning
                                         ts = ts.Add(TimeSpan.FromSeconds(DurPct));
                                         if (ts.TotalSeconds >= LastVideoInfo.Duration)
                                         {
-                                            BlackScreen = false;
+                                            searchForward = false;
                                             ts = ts.Subtract(TimeSpan.FromSeconds(DurPct));
                                         }
                                     }
