@@ -26,12 +26,8 @@ namespace CALVOBEX.Imageing
 		{
 			using (MemoryStream ms = new MemoryStream())
 			{
-				var fmt = bmp.RawFormat;
-				bmp.Save(ms, fmt);
-				var retVal = ms.ToArray();
-				ms.Close();
-
-				return retVal;
+				bmp.Save(ms, bmp.RawFormat);
+				return ms.ToArray();
 			}
 
 		}

@@ -40,7 +40,7 @@ namespace CALVOBEX.Imageing
         /// assigned automatically to the file name returned.
         /// </param>
         /// <param name="filterIndex">
-        /// Index of the selected extension in the FileVideoViewer.Filter.
+        /// Index of the selected extension in the OpenFileDialog.Filter.
         /// If -1, no extension was found and all files is selected.
         /// The first filter is 1 by default (compatible files) so that All File will be 2.
         /// </param>
@@ -374,9 +374,9 @@ namespace CALVOBEX.Imageing
                         err = "No codec found for " + mimeType;
                         // The installed encoders and their MIME types are appended to err, so a
                         // registry MIME type that matches none of them can be spotted.
-                        ImageCodecInfo[] encorders = ImageCodecInfo.GetImageEncoders();
+                        ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
                         err += "\nCodecs found:\n";
-                        foreach (ImageCodecInfo encoder in encorders)
+                        foreach (ImageCodecInfo encoder in encoders)
                         {
                             err += encoder.CodecName +
                                 " [" + encoder.MimeType + "]\n";

@@ -38,14 +38,14 @@ namespace CALVOBEX.Imageing
         {
             // A new Bitmap is built from the passed one, so the resizer works on its own
             // BaseBitmap rather than the caller's object.
-            this.BaseBitmap = new Bitmap((System.Drawing.Image)NewBaseBitmap);
+            this.BaseBitmap = new Bitmap(NewBaseBitmap);
         }
         #endregion
 
         #region Public Methods
         /// <summary>
         ///   Returns a Bitmap object of the resized image.
-        ///   The QaurtColor is default to Transparent if not specified.
+        ///   The BackgroundColor is default to Transparent if not specified.
         /// </summary>
         /// <param name="width">Width.</param>
         /// <param name="height">Height.</param>
@@ -83,7 +83,7 @@ namespace CALVOBEX.Imageing
                         System.Drawing.Drawing2D.CompositingQuality cMode,
                         System.Drawing.Imaging.ImageFormat ImgFormat,
                         int CompressionQuality,
-                        Color QuartColor,
+                        Color BackgroundColor,
                         bool AllowUpSize)
         {
             int newHeight = 0;
@@ -126,7 +126,7 @@ namespace CALVOBEX.Imageing
                 // image is centred on it. For example, 400x400 scaled into 200x100 with aspect
                 // kept gives 100x100, drawn at (50, 0) on a 200x100 canvas. Color.Empty leaves the
                 // canvas the size of the scaled image.
-                if (QuartColor != Color.Empty) 
+                if (BackgroundColor != Color.Empty) 
                 {
                     // Use the requested dimensions so the background color fills the remainder
                     retImage = new Bitmap(width, height);
@@ -147,9 +147,9 @@ namespace CALVOBEX.Imageing
                 g.CompositingQuality = cMode;
 
                 // Fill with the background color if specified
-                if (QuartColor != Color.Empty)
+                if (BackgroundColor != Color.Empty)
                 {
-                    g.Clear(QuartColor);
+                    g.Clear(BackgroundColor);
                 }
 
                 // Center the resized image within the new bitmap
